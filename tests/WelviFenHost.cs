@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WelviFen.Tests
+{
+    /// <summary>
+    /// A folder laid out as the README's start command lays it out, WelviFen started in it under
+    /// mono-service; on Dispose every process started from the folder is ended.
+    /// </summary>
+    public sealed class WelviFenHost : IDisposable
+    {
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "welvifen-tests-" + Process.GetCurrentProcess().Id);
+
+        static WelviFenHost()
+        {
+            Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+        }
+
+        public readonly string Dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+
+        public WelviFenHost(int port)
+        {
+            Directory.CreateDirectory(Dir);
+            foreach (var file in new[] { "WelviFen.exe", "WelviFen.exe.config", "ICSharpCode.SharpZipLib.dll" })
+            {
+                File.Copy(Path.Combine(Bin, file), Path.Combine(Dir, file));
+            }
+            File.WriteAllText(Path.Combine(Dir, "Server.exe"), "");
+            File.WriteAllText(Path.Combine(Dir, "Server.exe.config"),
+                "<configuration><appSettings><add key=\"serverport\" value=\"" + port + "\" /></appSettings></configuration>");
+        }
+
+        string Lock => Path.Combine(Dir, "WelviFen.lock");
+
+        public void Start()
+        {
+            Run("mono-service", "-l:" + Lock + " -d:" + Dir + " " + Path.Combine(Dir, "WelviFen.exe"));
+        }
+
+        public void Stop()
+        {
+            if (File.Exists(Lock))
+            {
+                Run("kill", File.ReadAllText(Lock).Trim());
+                Until(() => !File.Exists(Lock), "WelviFen stopped");
+            }
+        }
+
+        /// <summary>The whole log once it holds text.</summary>
+        public string WaitLog(string text, int seconds = 60)
+        {
+            string log = "";
+            Until(() => (log = Log()).Contains(text), "log: " + text, seconds);
+            return log;
+        }
+
+        public string Log()
+        {
+            string dir = Path.Combine(Dir, "Log");
+            return Directory.Exists(dir) ? string.Concat(Directory.GetFiles(dir, "*.log").Select(File.ReadAllText)) : "";
+        }
+
+        public static void Until(Func<bool> done, string what, int seconds = 60)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(200))
+            {
+                Assert.True(DateTime.Now < end, "timed out waiting for " + what);
+            }
+        }
+
+        public static void Run(string file, string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+            }
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Run("pkill", "-KILL -f " + Dir);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\ControlSet001\Services", false);
+        }
+    }
+}
