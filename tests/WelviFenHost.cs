@@ -17,6 +17,7 @@ namespace WelviFen.Tests
     public sealed class WelviFenHost : IDisposable
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string StandIns = Path.GetFullPath(Path.Combine(Bin, "../../../../bin/standins"));
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "welvifen-tests-" + Process.GetCurrentProcess().Id);
 
         static WelviFenHost()
@@ -27,6 +28,8 @@ namespace WelviFen.Tests
 
         public readonly string Dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
 
+        public string LicenseDir => Path.Combine(Dir, "License");
+
         public WelviFenHost(int port)
         {
             Directory.CreateDirectory(Dir);
@@ -34,10 +37,17 @@ namespace WelviFen.Tests
             {
                 File.Copy(Path.Combine(Bin, file), Path.Combine(Dir, file));
             }
-            File.WriteAllText(Path.Combine(Dir, "Server.exe"), "");
-            File.WriteAllText(Path.Combine(Dir, "Server.exe.config"),
-                "<configuration><appSettings><add key=\"serverport\" value=\"" + port + "\" /></appSettings></configuration>");
+            Directory.CreateDirectory(LicenseDir);
+            foreach (var file in new[] { "EVMETORKeyService.exe", "Server.exe", "Server.BLL.dll", "License/LicenseService.exe", "License/ServiceConfig.exe" })
+            {
+                File.Copy(Path.Combine(StandIns, "1.0.0.0", Path.GetFileName(file)), Path.Combine(Dir, file));
+            }
+            // no update server unless a test starts one there
+            File.WriteAllText(Path.Combine(Dir, "Server.exe.config"), "<configuration><appSettings><add key=\"serverport\" value=\"" + port
+                + "\" /><add key=\"ProxyServer\" value=\"http://127.0.0.1:" + UpdateServerPort + "\" /></appSettings></configuration>");
         }
+
+        public const int UpdateServerPort = 18468;
 
         string Lock => Path.Combine(Dir, "WelviFen.lock");
 
@@ -90,6 +100,7 @@ namespace WelviFen.Tests
             Stop();
             Run("pkill", "-KILL -f " + Dir);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\ControlSet001\Services", false);
+            Directory.Delete(Dir, true);
         }
     }
 }

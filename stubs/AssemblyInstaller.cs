@@ -1,0 +1,61 @@
+// Stand-in for System.Configuration.Install.AssemblyInstaller (compiled into WelviFen.exe on Linux
+// only; Mono's runs none of the target's installers): runs the [RunInstaller(true)] installers of
+// the assembly at Path.
+using System.Collections;
+using System.ComponentModel;
+using System.Linq;
+using System.Reflection;
+
+namespace System.Configuration.Install
+{
+    public class AssemblyInstaller : IDisposable
+    {
+        public string Path { get; set; }
+
+        public bool UseNewContext { get; set; }
+
+        Installer[] Installers()
+        {
+            var installers = Assembly.LoadFrom(Path).GetTypes()
+                .Where(t => typeof(Installer).IsAssignableFrom(t) && t.GetCustomAttributes(typeof(RunInstallerAttribute), false).Cast<RunInstallerAttribute>().Any(a => a.RunInstaller))
+                .Select(t => (Installer)Activator.CreateInstance(t)).ToArray();
+            if (installers.Length == 0)
+            {
+                throw new InvalidOperationException("No public installers with the RunInstallerAttribute.Yes attribute could be found in " + Path + ".");
+            }
+            foreach (var installer in installers)
+            {
+                installer.Context = new InstallContext(null, new[] { "assemblypath=" + Path });
+            }
+            return installers;
+        }
+
+        public void Install(IDictionary stateSaver)
+        {
+            foreach (var installer in Installers())
+            {
+                installer.Install(stateSaver);
+            }
+        }
+
+        public void Commit(IDictionary savedState)
+        {
+            foreach (var installer in Installers())
+            {
+                installer.Commit(savedState);
+            }
+        }
+
+        public void Uninstall(IDictionary savedState)
+        {
+            foreach (var installer in Installers())
+            {
+                installer.Uninstall(savedState);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
