@@ -25,7 +25,8 @@ namespace System.Configuration.Install
             }
             foreach (var installer in installers)
             {
-                installer.Context = new InstallContext(null, new[] { "assemblypath=" + Path });
+                installer.Context = new InstallContext();
+                installer.Context.Parameters["assemblypath"] = Path;
             }
             return installers;
         }

@@ -14,7 +14,7 @@ namespace WelviFen.Tests
         {
             using (var host = new WelviFenHost(12346))
             {
-                new ServiceUpdate().InstallService(new Hashtable(), Path.Combine(host.Dir, "EVMETORKeyService.exe"));
+                host.Install("EVMETORKeyService.exe");
                 Assert.False(ServiceUpdate.ServiceIsRunning(KeyService));
                 host.Start();
                 host.WaitLog("自动更新服务 开启服务: EVMETORKeyService");

@@ -37,6 +37,7 @@ namespace WelviFen.Tests
             {
                 File.Copy(Path.Combine(Bin, file), Path.Combine(Dir, file));
             }
+            File.Copy(Path.Combine(StandIns, "libkernel32.so"), Path.Combine(Dir, "libkernel32.so"));
             Directory.CreateDirectory(LicenseDir);
             foreach (var file in new[] { "EVMETORKeyService.exe", "Server.exe", "Server.BLL.dll", "License/LicenseService.exe", "License/ServiceConfig.exe" })
             {
@@ -48,6 +49,44 @@ namespace WelviFen.Tests
         }
 
         public const int UpdateServerPort = 18468;
+
+        string Updates => Path.Combine(Dir, "updates");
+
+        /// <summary>The update servers answer flag with content (version, package name, yesterday's version).</summary>
+        public void Online(string flag, string content)
+        {
+            if (!Directory.Exists(Updates))
+            {
+                Directory.CreateDirectory(Updates);
+                Process.Start(new ProcessStartInfo("mono", Path.Combine(StandIns, "2.0.0.0", "UpdateServer.exe") + " " + UpdateServerPort + " " + Updates) { UseShellExecute = false });
+            }
+            File.WriteAllText(Path.Combine(Updates, flag), content);
+        }
+
+        /// <summary>A zip at path (below Dir, or below the update servers' folder) of the 2.0.0.0 stand-ins named.</summary>
+        public void Package(string path, params string[] files)
+        {
+            path = Path.Combine(path.StartsWith("Upgrade") ? Dir : Updates, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(path, Path.Combine(StandIns, "2.0.0.0"), false, string.Join(";", files.Select(f => "/" + f.Replace(".", "\\.") + "$")));
+        }
+
+        /// <summary>Log/Debug.do: test mode.</summary>
+        public void TestMode()
+        {
+            Directory.CreateDirectory(Path.Combine(Dir, "Log"));
+            File.WriteAllText(Path.Combine(Dir, "Log", "Debug.do"), "");
+        }
+
+        public static string Version(string file)
+        {
+            return FileVersionInfo.GetVersionInfo(file).FileVersion;
+        }
+
+        public void Install(string exe)
+        {
+            new ServiceUpdate().InstallService(new System.Collections.Hashtable(), Path.Combine(Dir, exe));
+        }
 
         string Lock => Path.Combine(Dir, "WelviFen.lock");
 
