@@ -14,21 +14,27 @@ namespace System.Configuration.Install
 
         public bool UseNewContext { get; set; }
 
+        Installer[] installers;
+
         Installer[] Installers()
         {
-            var installers = Assembly.LoadFrom(Path).GetTypes()
+            if (installers != null)
+            {
+                return installers;
+            }
+            var found = Assembly.LoadFrom(Path).GetTypes()
                 .Where(t => typeof(Installer).IsAssignableFrom(t) && t.GetCustomAttributes(typeof(RunInstallerAttribute), false).Cast<RunInstallerAttribute>().Any(a => a.RunInstaller))
                 .Select(t => (Installer)Activator.CreateInstance(t)).ToArray();
-            if (installers.Length == 0)
+            if (found.Length == 0)
             {
                 throw new InvalidOperationException("No public installers with the RunInstallerAttribute.Yes attribute could be found in " + Path + ".");
             }
-            foreach (var installer in installers)
+            foreach (var installer in found)
             {
                 installer.Context = new InstallContext();
                 installer.Context.Parameters["assemblypath"] = Path;
             }
-            return installers;
+            return installers = found;
         }
 
         public void Install(IDictionary stateSaver)
