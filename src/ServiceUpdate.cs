@@ -1042,9 +1042,9 @@ namespace WelviFen
             ServiceController service = new ServiceController(serviceName);
             if (service.Status != ServiceControllerStatus.Running && service.Status != ServiceControllerStatus.StartPending)
             {
-                //前提是启动的这个服务能启动，如果不能启动，还是会抛异常Win32Exception,已捕获
+                //前提是启动的这个服务能启动，如果不能启动，还是会抛异常Win32Exception,已捕获；30秒内未运行则抛异常TimeoutException
                 service.Start();
-                service.WaitForStatus(ServiceControllerStatus.Running);
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 if (service.Status == ServiceControllerStatus.Running)
                 {
                     service.Close();

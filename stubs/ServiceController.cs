@@ -98,6 +98,17 @@ namespace System.ServiceProcess
             }
         }
 
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            for (var end = DateTime.UtcNow + timeout; Status != desiredStatus; Thread.Sleep(250))
+            {
+                if (DateTime.UtcNow >= end)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
+            }
+        }
+
         public void Close()
         {
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace WelviFen.Tests
@@ -43,6 +44,19 @@ namespace WelviFen.Tests
 
                 var error = Assert.Throws<Exception>(() => service.InstallService(new Hashtable(), Path.Combine(host.Dir, "Server.exe.config")));
                 Assert.StartsWith("安装加密锁服务失败", error.Message);
+            }
+        }
+
+        [Fact]
+        public void StartOfAServiceThatCannotRunTimesOut()
+        {
+            using (var host = new WelviFenHost(12348))
+            {
+                host.Install("EVMETORKeyService.exe");
+                File.Delete(Path.Combine(host.Dir, "EVMETORKeyService.exe"));
+                var start = Task.Run(() => ServiceUpdate.ServiceStart(KeyService));
+                Assert.True(((IAsyncResult)start).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(60)), "ServiceStart returned");
+                Assert.IsType<System.ServiceProcess.TimeoutException>(start.Exception.InnerException);
             }
         }
     }
