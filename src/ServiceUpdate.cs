@@ -486,6 +486,15 @@ namespace WelviFen
                     catch (Exception ex)
                     {
                         GLog.WriteLog("许可服务备份 异常" + ex.ToString());
+                        //更新失败，还原备份的文件
+                        try
+                        {
+                            foreach (var file in new DirectoryInfo(Path.Combine(LicenseWorkPath, "Backup")).GetFiles("*.*"))
+                            {
+                                file.CopyTo(Path.Combine(LicenseWorkPath, file.Name), true);
+                            }
+                        }
+                        catch { }
                     }
                 }
                 if (ServiceIsExisted(LicenseService_NAME))

@@ -127,5 +127,23 @@ namespace WelviFen.Tests
                 AssertLicenseUpdated(host);
             }
         }
+
+        [Fact]
+        public void LicenseUpdateThatFailsPartwayRestoresTheBackup()
+        {
+            using (var host = LicenseHost())
+            {
+                File.WriteAllText(Path.Combine(host.LicenseDir, "LicenseService.exe.config"), "<configuration />");
+                host.Package("Upgrade/LicenseServiceUpdate.zip", "LicenseService.exe", "ServiceConfig.exe", "LicenseService.exe.config=<configuration />");
+                host.Start();
+                string log = host.WaitLog("请求： ", 120);
+                Assert.Contains("许可服务备份 异常", log);
+                foreach (var file in new[] { "LicenseService.exe", "ServiceConfig.exe" })
+                {
+                    Assert.Equal("1.0.0.0", WelviFenHost.Version(Path.Combine(host.LicenseDir, file)));
+                }
+                Assert.True(ServiceUpdate.ServiceIsRunning(LicenseService));
+            }
+        }
     }
 }

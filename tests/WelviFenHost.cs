@@ -63,12 +63,27 @@ namespace WelviFen.Tests
             File.WriteAllText(Path.Combine(Updates, flag), content);
         }
 
-        /// <summary>A zip at path (below Dir, or below the update servers' folder) of the 2.0.0.0 stand-ins named.</summary>
+        /// <summary>A zip at path (below Dir, or below the update servers' folder) of the 2.0.0.0 stand-ins named, and of
+        /// the files given as "name=text".</summary>
         public void Package(string path, params string[] files)
         {
             path = Path.Combine(path.StartsWith("Upgrade") ? Dir : Updates, path);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(path, Path.Combine(StandIns, "2.0.0.0"), false, string.Join(";", files.Select(f => "/" + f.Replace(".", "\\.") + "$")));
+            string content = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(content);
+            foreach (var file in files.Select(f => f.Split(new[] { '=' }, 2)))
+            {
+                if (file.Length == 2)
+                {
+                    File.WriteAllText(Path.Combine(content, file[0]), file[1]);
+                }
+                else
+                {
+                    File.Copy(Path.Combine(StandIns, "2.0.0.0", file[0]), Path.Combine(content, file[0]));
+                }
+            }
+            new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(path, content, false, null);
+            Directory.Delete(content, true);
         }
 
         /// <summary>Log/Debug.do: test mode.</summary>
