@@ -1223,7 +1223,7 @@ namespace WelviFen
                 {
                     continue;
                 }
-                else if (file.Name.Equals("Server.config", StringComparison.CurrentCultureIgnoreCase))
+                else if (file.Name.Equals("Server.exe.config", StringComparison.CurrentCultureIgnoreCase))
                 {
                     continue;
                 }

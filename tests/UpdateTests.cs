@@ -32,10 +32,13 @@ namespace WelviFen.Tests
         [Fact]
         public void NewerSoftKeyServiceFromSk6ReplacesTheInstalledOne()
         {
-            using (var host = SoftKeyHost("2.0.0.0", "sk6.update.example/ZipFile/cwg/SoftKey.zip"))
+            using (var host = SoftKeyHost("2.0.0.0", null))
             {
+                string config = File.ReadAllText(Path.Combine(host.Dir, "Server.exe.config"));
+                host.Package("sk6.update.example/ZipFile/cwg/SoftKey.zip", SoftKeyFiles.Concat(new[] { "Server.exe.config=<configuration />" }).ToArray());
                 host.Start();
                 string log = host.WaitLog("WelviFen 开启服务: EVMETORKeyService", 120);
+                Assert.Equal(config, File.ReadAllText(Path.Combine(host.Dir, "Server.exe.config")));
                 foreach (var file in SoftKeyFiles)
                 {
                     Assert.Equal("2.0.0.0", WelviFenHost.Version(Path.Combine(host.Dir, file)));
