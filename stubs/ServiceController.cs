@@ -92,17 +92,14 @@ namespace System.ServiceProcess
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
         {
-            while (Status != desiredStatus)
-            {
-                Thread.Sleep(250);
-            }
+            WaitForStatus(desiredStatus, TimeSpan.MaxValue);
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
-            for (var end = DateTime.UtcNow + timeout; Status != desiredStatus; Thread.Sleep(250))
+            for (var waited = Diagnostics.Stopwatch.StartNew(); Status != desiredStatus; Thread.Sleep(250))
             {
-                if (DateTime.UtcNow >= end)
+                if (waited.Elapsed >= timeout)
                 {
                     throw new TimeoutException("Time out has expired and the operation has not been completed.");
                 }
