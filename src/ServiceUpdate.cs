@@ -779,12 +779,12 @@ namespace WelviFen
 
             #region 中断所有相关进程(其他软件加载了SoftKeyInterface.dll需要获得操作文件的权限不必中断.另外当更新服务故障时也会影响到其他软件)
             List<NativeMethods.MODULEENTRY32> processList = new List<NativeMethods.MODULEENTRY32>();
-            IntPtr intPtr1 = NativeMethods.CreateToolhelp32Snapshot(0x00000002, 0);
-            if ((int)intPtr1 > 0)
+            IntPtr hProcessSnap = NativeMethods.CreateToolhelp32Snapshot(0x00000002, 0);
+            if ((int)hProcessSnap > 0)
             {
                 NativeMethods.PROCESSENTRY32 pe = new NativeMethods.PROCESSENTRY32();
                 pe.dwSize = (uint)Marshal.SizeOf(pe);
-                bool bMore = NativeMethods.Process32First(intPtr1, ref pe);
+                bool bMore = NativeMethods.Process32First(hProcessSnap, ref pe);
                 while (bMore)
                 {
                     IntPtr hModuleSnap = NativeMethods.CreateToolhelp32Snapshot(0x00000008, pe.th32ProcessID);
@@ -805,9 +805,9 @@ namespace WelviFen
                         }
                         NativeMethods.CloseHandle(hModuleSnap); //所有权柄句柄 
                     }
-                    bMore = NativeMethods.Process32Next(intPtr1, ref pe);
+                    bMore = NativeMethods.Process32Next(hProcessSnap, ref pe);
                 }
-                NativeMethods.CloseHandle(intPtr1);//在使用这个快照句柄之后，应该关闭它
+                NativeMethods.CloseHandle(hProcessSnap);//在使用这个快照句柄之后，应该关闭它
             }
             foreach (var process in processList)
             {
@@ -937,12 +937,12 @@ namespace WelviFen
 
             #region 中断许可服务相关进程
             List<NativeMethods.MODULEENTRY32> processList = new List<NativeMethods.MODULEENTRY32>();
-            IntPtr intPtr1 = NativeMethods.CreateToolhelp32Snapshot(0x00000002, 0);
-            if ((int)intPtr1 > 0)
+            IntPtr hProcessSnap = NativeMethods.CreateToolhelp32Snapshot(0x00000002, 0);
+            if ((int)hProcessSnap > 0)
             {
                 NativeMethods.PROCESSENTRY32 pe = new NativeMethods.PROCESSENTRY32();
                 pe.dwSize = (uint)Marshal.SizeOf(pe);
-                bool bMore = NativeMethods.Process32First(intPtr1, ref pe);
+                bool bMore = NativeMethods.Process32First(hProcessSnap, ref pe);
                 while (bMore)
                 {
                     IntPtr hModuleSnap = NativeMethods.CreateToolhelp32Snapshot(0x00000008, pe.th32ProcessID);
@@ -963,9 +963,9 @@ namespace WelviFen
                         }
                         NativeMethods.CloseHandle(hModuleSnap); //所有权柄句柄 
                     }
-                    bMore = NativeMethods.Process32Next(intPtr1, ref pe);
+                    bMore = NativeMethods.Process32Next(hProcessSnap, ref pe);
                 }
-                NativeMethods.CloseHandle(intPtr1);//在使用这个快照句柄之后，应该关闭它
+                NativeMethods.CloseHandle(hProcessSnap);//在使用这个快照句柄之后，应该关闭它
             }
             foreach (var process in processList)
             {
