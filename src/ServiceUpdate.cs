@@ -23,7 +23,7 @@ namespace WelviFen
     public class ServiceUpdate : ServiceBase
     {
 
-        private readonly string SOFTKEY_SERVICE_NANE = "EVMETORKeyService";//软锁服务名称
+        private readonly string SOFTKEY_SERVICE_NAME = "EVMETORKeyService";//软锁服务名称
         private readonly string SOFTKEY_SERVICE_EXE = "EVMETORKeyService.exe";//软锁服务 exe 名称
         private readonly string SOFTKEY_SERVER_EXE = "Server.exe";//软锁服务通讯服务器 exe 名称
 
@@ -129,7 +129,7 @@ namespace WelviFen
             //获取当前服务的终端码
             string TerminalCode = string.Empty;
             //存放从更新服务器获取的核心服务最新版本
-            string onlineVerison = string.Empty;
+            string onlineVersion = string.Empty;
             //本地已安装的核心服务版本
             string localVersion = string.Empty;
             GLog.WriteLog("自动更新服务 工作中......");
@@ -144,13 +144,13 @@ namespace WelviFen
                 catch { }
                 try
                 {
-                    if (ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                    if (ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                     {
-                        if (!ServiceIsRunning(SOFTKEY_SERVICE_NANE))
+                        if (!ServiceIsRunning(SOFTKEY_SERVICE_NAME))
                         {
-                            if (ServiceStart(SOFTKEY_SERVICE_NANE))
+                            if (ServiceStart(SOFTKEY_SERVICE_NAME))
                             {
-                                GLog.WriteLog("自动更新服务 开启服务: " + SOFTKEY_SERVICE_NANE);
+                                GLog.WriteLog("自动更新服务 开启服务: " + SOFTKEY_SERVICE_NAME);
                             }
                         }
                         break;
@@ -207,7 +207,7 @@ namespace WelviFen
                 {
                     if (!isUpdateSoftkey)
                     {
-                        onlineVerison = string.Empty;
+                        onlineVersion = string.Empty;
                         localVersion = string.Empty;
 
                         string softkeypath = Path.Combine(WorkPath, SOFTKEY_SERVICE_EXE);
@@ -223,7 +223,7 @@ namespace WelviFen
                         var items = content.Split(new char[] { '\n' });
                         if (items.Length >= 3)
                         {
-                            onlineVerison = items[0].Trim();
+                            onlineVersion = items[0].Trim();
                             GLog.WriteLog("软锁服务 本地版本信息：" + localVersion);
                             GLog.WriteLog("软锁服务 新的版本信息：" + items[0].Trim());
                         }
@@ -233,7 +233,7 @@ namespace WelviFen
                             break;
                         }
 
-                        if (CompareVersion(onlineVerison, localVersion))
+                        if (CompareVersion(onlineVersion, localVersion))
                         {
                             string unzip = Path.Combine(WorkPath, "Upgrade\\SoftKeyUpdate");
                             string updateZipPackage = Path.Combine(WorkPath, "Upgrade\\SoftKeyUpdate.zip");
@@ -280,7 +280,7 @@ namespace WelviFen
                                 isUpdateSoftkey = (true);
                             }
                         }
-                        else if (!string.IsNullOrWhiteSpace(onlineVerison))
+                        else if (!string.IsNullOrWhiteSpace(onlineVersion))
                         {
                             isUpdateSoftkey = (true);
                         }
@@ -301,7 +301,7 @@ namespace WelviFen
                         string LicenseProgramExe = null;
                         string licenseWorkPath = null;
 
-                        onlineVerison = string.Empty;
+                        onlineVersion = string.Empty;
                         localVersion = string.Empty;
 
                         if (ServiceIsExisted(LicenseService_NAME))
@@ -372,12 +372,12 @@ namespace WelviFen
                             var items = content.Split(new char[] { '\n' });
                             if (items.Length >= 3)
                             {
-                                onlineVerison = items[0].Trim();
+                                onlineVersion = items[0].Trim();
                                 GLog.WriteLog("许可服务 本地版本信息：" + localVersion);
                                 GLog.WriteLog("许可服务 新的版本信息：" + items[0].Trim());
                             }
 
-                            if (CompareVersion(onlineVerison, localVersion))
+                            if (CompareVersion(onlineVersion, localVersion))
                             {
                                 if (File.Exists(updateZip))
                                 {
@@ -394,7 +394,7 @@ namespace WelviFen
                                     break;
                                 }
                             }
-                            if (!string.IsNullOrWhiteSpace(onlineVerison))
+                            if (!string.IsNullOrWhiteSpace(onlineVersion))
                             {
                                 isUpdateLicense = (true);
                             }
@@ -1112,7 +1112,7 @@ namespace WelviFen
                 Installer.Commit(stateSaver);
                 Installer.Dispose();
 
-                GLog.WriteLog("WelviFen 完成安装服务: " + SOFTKEY_SERVICE_NANE);
+                GLog.WriteLog("WelviFen 完成安装服务: " + SOFTKEY_SERVICE_NAME);
             }
             catch (Exception ex)
             {
@@ -1140,7 +1140,7 @@ namespace WelviFen
         {
             try
             {
-                if (!ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                if (!ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                 {
                     //安装加密锁服务
                     IDictionary stateSaver = new Hashtable();
@@ -1151,13 +1151,13 @@ namespace WelviFen
                         InstallService(stateSaver, fileicePath);
                     }
                 }
-                if (ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                if (ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                 {
-                    if (!ServiceIsRunning(SOFTKEY_SERVICE_NANE))
+                    if (!ServiceIsRunning(SOFTKEY_SERVICE_NAME))
                     {
-                        if (ServiceStart(SOFTKEY_SERVICE_NANE))
+                        if (ServiceStart(SOFTKEY_SERVICE_NAME))
                         {
-                            GLog.WriteLog("WelviFen 开启服务: " + SOFTKEY_SERVICE_NANE);
+                            GLog.WriteLog("WelviFen 开启服务: " + SOFTKEY_SERVICE_NAME);
                         }
                     }
                 }
@@ -1172,13 +1172,13 @@ namespace WelviFen
         {
             try
             {
-                GLog.WriteLog("准备停止软锁服务: " + SOFTKEY_SERVICE_NANE);
-                if (ServiceIsExisted(SOFTKEY_SERVICE_NANE))
+                GLog.WriteLog("准备停止软锁服务: " + SOFTKEY_SERVICE_NAME);
+                if (ServiceIsExisted(SOFTKEY_SERVICE_NAME))
                 {
-                    if (ServiceIsRunning(SOFTKEY_SERVICE_NANE))
+                    if (ServiceIsRunning(SOFTKEY_SERVICE_NAME))
                     {
-                        ServiceStop(SOFTKEY_SERVICE_NANE);
-                        GLog.WriteLog("完成停止软锁服务: " + SOFTKEY_SERVICE_NANE);
+                        ServiceStop(SOFTKEY_SERVICE_NAME);
+                        GLog.WriteLog("完成停止软锁服务: " + SOFTKEY_SERVICE_NAME);
                     }
                 }
             }
