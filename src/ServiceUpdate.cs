@@ -345,15 +345,15 @@ namespace WelviFen
                                     }
                                     FastZip unZip = new FastZip();
                                     unZip.ExtractZip(updateZip, unzipPath, "");
-                                    string tem = string.Empty;
+                                    string newVersion = string.Empty;
                                     string NewLicenseServerExe = Path.Combine(unzipPath, LicenseService_Server_EXE);
                                     if (File.Exists(NewLicenseServerExe))
                                     {
                                         var versionInfo = FileVersionInfo.GetVersionInfo(NewLicenseServerExe);
-                                        tem = string.Format("{0}.{1}.{2}.{3}", versionInfo.FileMajorPart, versionInfo.FileMinorPart, versionInfo.FileBuildPart, versionInfo.FilePrivatePart);
-                                        if (CompareVersion(tem, localVersion))
+                                        newVersion = string.Format("{0}.{1}.{2}.{3}", versionInfo.FileMajorPart, versionInfo.FileMinorPart, versionInfo.FileBuildPart, versionInfo.FilePrivatePart);
+                                        if (CompareVersion(newVersion, localVersion))
                                         {
-                                            localVersion = tem;
+                                            localVersion = newVersion;
                                         }
                                         else
                                         {
@@ -705,13 +705,13 @@ namespace WelviFen
                 WebResponse response = request.GetResponse();
                 using (Stream resultStream = response.GetResponseStream())
                 {
-                    string unzip = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upgrade");
-                    string updatezip = Path.Combine(unzip, WebFileName + ".tmp");
-                    if (File.Exists(updatezip))
+                    string upgradePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upgrade");
+                    string tmpZip = Path.Combine(upgradePath, WebFileName + ".tmp");
+                    if (File.Exists(tmpZip))
                     {
-                        File.Delete(updatezip);
+                        File.Delete(tmpZip);
                     }
-                    using (FileStream Tmpfs = File.Create(updatezip))
+                    using (FileStream Tmpfs = File.Create(tmpZip))
                     {
                         byte[] nbytes = new byte[1024 * 8];
                         int nReadSize = 0;
@@ -730,11 +730,11 @@ namespace WelviFen
                     }
                     if (mIsWorking)
                     {
-                        File.Move(updatezip, updateZip);
+                        File.Move(tmpZip, updateZip);
                     }
                     else
                     {
-                        File.Delete(updatezip);
+                        File.Delete(tmpZip);
                     }
                 }
                 GLog.WriteLog("下载完成.");
@@ -1035,9 +1035,9 @@ namespace WelviFen
         /// <returns>true = 存在</returns>
         public static bool ServiceIsExisted(string serviceName)
         {
-            //将系统中现有的服务保存到servicesDependedOn
-            System.ServiceProcess.ServiceController[] servicesDependedOn = System.ServiceProcess.ServiceController.GetServices();
-            bool isExist = servicesDependedOn.Any(s => s.ServiceName == serviceName);
+            //将系统中现有的服务保存到services
+            System.ServiceProcess.ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
+            bool isExist = services.Any(s => s.ServiceName == serviceName);
             return isExist;
         }
 
@@ -1144,11 +1144,11 @@ namespace WelviFen
                 {
                     //安装加密锁服务
                     IDictionary stateSaver = new Hashtable();
-                    string fileicePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SOFTKEY_SERVICE_EXE);
-                    if (File.Exists(fileicePath))
+                    string serviceExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SOFTKEY_SERVICE_EXE);
+                    if (File.Exists(serviceExePath))
                     {
                         //安装服务
-                        InstallService(stateSaver, fileicePath);
+                        InstallService(stateSaver, serviceExePath);
                     }
                 }
                 if (ServiceIsExisted(SOFTKEY_SERVICE_NAME))
