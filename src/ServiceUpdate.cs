@@ -277,12 +277,12 @@ namespace WelviFen
                                 BackupFile();
                                 DirectoryCopy(unzip, WorkPath, true, true, false);
                                 StartService();
-                                isUpdateSoftkey = (true);
+                                isUpdateSoftkey = true;
                             }
                         }
                         else if (!string.IsNullOrWhiteSpace(onlineVersion))
                         {
-                            isUpdateSoftkey = (true);
+                            isUpdateSoftkey = true;
                         }
                     }
                 }
@@ -396,7 +396,7 @@ namespace WelviFen
                             }
                             if (!string.IsNullOrWhiteSpace(onlineVersion))
                             {
-                                isUpdateLicense = (true);
+                                isUpdateLicense = true;
                             }
 
                             if (File.Exists(updateZip))
