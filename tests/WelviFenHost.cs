@@ -114,7 +114,10 @@ namespace WelviFen.Tests
         {
             if (File.Exists(Lock))
             {
-                Run("kill", File.ReadAllText(Lock).Trim());
+                string pid = File.ReadAllText(Lock).Trim();
+                // mono-service waits for SIGTERM only after OnStart; before that, Mono ends at once without OnStop
+                Until(() => File.ReadAllText("/proc/" + pid + "/maps").Contains("libMonoPosixHelper"), "WelviFen waiting for signals");
+                Run("kill", pid);
                 Until(() => !File.Exists(Lock), "WelviFen stopped");
             }
         }
